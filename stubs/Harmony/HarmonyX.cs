@@ -1,0 +1,9 @@
+// Stand-in for HarmonyX's UnpatchSelf, which Lib.Harmony lacks: removes every patch made under
+// this instance's id.
+namespace HarmonyLib
+{
+    public static class HarmonyXExtensions
+    {
+        public static void UnpatchSelf(this Harmony harmony) { harmony.UnpatchAll(harmony.Id); }
+    }
+}
