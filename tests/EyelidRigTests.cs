@@ -14,9 +14,7 @@ namespace LwfEyeDrops.Tests
         public void ReadingMomokosFaceSplitsTheLashClipsTheWhiteAndMovesIt()
         {
             using var plugin = new Plugin();
-            var file = Game.Skeleton("momoko_face");
-            SkeletonData data = null;
-            var log = Game.Capture(() => data = Host.ReadSkeleton(file));
+            var data = Game.Read("momoko_face", out var log);
             Assert.Matches(@"\[tex\] momoko_face eyelash 128x65 line pixels=[1-9]", log);
             Assert.Matches(@"momoko_face: default/eyelash split=[1-9]\d* clip=[1-9]", log);
             Assert.Contains("momoko_face: eye-white timelines moved in 1 animations", log);

@@ -21,9 +21,7 @@ namespace LwfEyeDrops.Tests
         public void ReadingTheMiningGoblinRebuildsItsLidWithDarkLineQuads()
         {
             using var plugin = new Plugin();
-            var file = Game.Skeleton("mining_goblin");
-            SkeletonData data = null;
-            var log = Game.Capture(() => data = Host.ReadSkeleton(file));
+            var data = Game.Read("mining_goblin", out var log);
             Assert.Matches(@"mining_goblin: default/eye2 windows=[1-9]\d* lines=[1-9]", log);
 
             var lid = (MeshAttachment)Game.At(data, "goblin/eye2", "eye2");
@@ -49,9 +47,7 @@ namespace LwfEyeDrops.Tests
         public void ReadingTheBlacksmithSalamanderRebuildsBothLidsAndTrimsTheirWhiteOnce()
         {
             using var plugin = new Plugin();
-            var file = Game.Skeleton("blacksmith_salamander");
-            SkeletonData data = null;
-            var log = Game.Capture(() => data = Host.ReadSkeleton(file));
+            var data = Game.Read("blacksmith_salamander", out var log);
             Assert.Matches(@"blacksmith_salamander: default/eye_l_skin windows=[1-9]\d* lines=0 white=[1-9]", log);
             Assert.Matches(@"blacksmith_salamander: default/eye_r_skin windows=[1-9]\d* lines=0\s", log);
             Assert.Single(Regex.Matches(log, "white="));

@@ -46,6 +46,15 @@ namespace LwfEyeDrops.Tests
             return Path.Combine(dir, name + ".json");
         }
 
+        /// <summary>Reads a fresh copy of the skeleton as the game would; log is what that printed.</summary>
+        public static Spine.SkeletonData Read(string name, out string log)
+        {
+            var file = Skeleton(name);
+            Spine.SkeletonData data = null;
+            log = Capture(() => data = Host.ReadSkeleton(file));
+            return data;
+        }
+
         public static void BootFams()
         {
             if (!_fams) Host.BootFams(Folder);
