@@ -64,14 +64,14 @@ namespace LwfEyeDrops.Tests
         }
 
         [Fact]
-        public void ASecondLoadOfARedrawnPactIsNotRedrawn()
+        public async System.Threading.Tasks.Task ASecondLoadOfARedrawnPactIsNotRedrawn()
         {
             Game.LoadStandingArt();
             using var plugin = new Plugin();
             var pact = Game.LoadPact("SponsorFamLotteryPact " + LotteryIcon + " Goblin Salamander");
             var made = pact.Property.Sprite;
             GL.Drawn.Clear();
-            pact.LoadSpriteAsync().GetAwaiter().GetResult();
+            await pact.LoadSpriteAsync();
             Assert.Same(made, pact.Property.Sprite);
             Assert.Empty(GL.Drawn);
         }

@@ -30,7 +30,6 @@ namespace UnityEngine
         static Primitive _open;
         static Color _color = UnityEngine.Color.white;
         static float _u, _v;
-        static int _matrices;
 
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor)
         {
@@ -39,8 +38,9 @@ namespace UnityEngine
                 for (int i = 0; i < target.Pixels.Length; i++) target.Pixels[i] = backgroundColor;
         }
 
-        public static void PushMatrix() { _matrices++; }
-        public static void PopMatrix() { _matrices--; }
+        // Nothing is rasterised, so no matrix is kept: vertices are recorded as sent.
+        public static void PushMatrix() { }
+        public static void PopMatrix() { }
         public static void LoadPixelMatrix(float left, float right, float bottom, float top) { }
 
         public static void Begin(int mode) { _open = new Primitive { mode = mode, texture = Texture }; }
