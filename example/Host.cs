@@ -72,8 +72,7 @@ public static class Host
 
     public static Sprite LoadSprite(string png)
     {
-        var icon = new Texture2D(1, 1, TextureFormat.RGBA32, false);
-        icon.LoadImage(File.ReadAllBytes(png));
+        var icon = LoadPng(png);
         var sprite = Sprite.Create(icon, new Rect(0, 0, icon.width, icon.height), new Vector2(0.5f, 0.5f), 100f, 0,
             SpriteMeshType.FullRect);
         sprite.name = Path.GetFileNameWithoutExtension(png);
@@ -86,13 +85,12 @@ public static class Host
     /// </summary>
     static DicingTextures Dice(string asset, List<string> files)
     {
-        var slots = new List<(Texture2D Picture, int X, int Y)> { (null, 0, 0) };
+        var slots = new List<(Texture2D Picture, Color32[] Pixels, int X, int Y)> { (null, null, 0, 0) };
         var dicing = new DicingTextures { CellSize = CellSize, Padding = Padding };
         var atlasName = asset + "_atlas";
         foreach (var file in files)
         {
-            var picture = new Texture2D(1, 1, TextureFormat.RGBA32, false);
-            picture.LoadImage(File.ReadAllBytes(file));
+            var picture = LoadPng(file);
             var pixels = picture.GetPixels32();
             var cells = new List<int>();
             for (var y = 0; y < picture.height; y += Cell)
@@ -103,7 +101,7 @@ public static class Host
                         for (var dx = 0; dx < Cell && !opaque; dx++)
                             opaque = Pixel(picture, pixels, x + dx, y + dy).a > 0;
                     cells.Add(opaque ? slots.Count : 0);
-                    if (opaque) slots.Add((picture, x, y));
+                    if (opaque) slots.Add((picture, pixels, x, y));
                 }
             dicing.TextureDataList.Add(new DicingTextureData(Path.GetFileNameWithoutExtension(file), atlasName,
                 picture.width, picture.height, cells, 0));
@@ -112,11 +110,9 @@ public static class Host
         var rows = (slots.Count + columns - 1) / columns;
         var atlas = new Texture2D(columns * CellSize, rows * CellSize, TextureFormat.RGBA32, false) { name = atlasName };
         var packed = atlas.GetPixels32();
-        var cache = new Dictionary<Texture2D, Color32[]>();
         for (var n = 1; n < slots.Count; n++)
         {
-            var (picture, x, y) = slots[n];
-            if (!cache.TryGetValue(picture, out var pixels)) cache[picture] = pixels = picture.GetPixels32();
+            var (picture, pixels, x, y) = slots[n];
             // Atlas rows grow with the cell's height from its bottom; the padding repeats the neighbours.
             for (var sy = 0; sy < CellSize; sy++)
                 for (var sx = 0; sx < CellSize; sx++)
@@ -126,6 +122,13 @@ public static class Host
         atlas.SetPixels32(packed);
         dicing.AtlasTextures.Add(atlas);
         return dicing;
+    }
+
+    static Texture2D LoadPng(string file)
+    {
+        var texture = new Texture2D(1, 1, TextureFormat.RGBA32, false);
+        texture.LoadImage(File.ReadAllBytes(file));
+        return texture;
     }
 
     /// <summary>x from the left, y from the bottom; outside the picture is transparent.</summary>
