@@ -144,9 +144,9 @@ namespace LwfEyeDrops
             var sk = new Skeleton(sd);
             sk.SetSkin(skin);
 
-            // The key ignores the skin, so skins sharing this mesh name and these vertex and index
-            // counts reuse one analysis.
-            string sig = sd.Hash + "/" + original.Name + "/" + original.WorldVerticesLength + "/" +
+            // The key ignores the skin, so skins sharing this slot, mesh name and these vertex and
+            // index counts reuse one analysis.
+            string sig = sd.Hash + "/" + slot.Name + "/" + original.Name + "/" + original.WorldVerticesLength + "/" +
                          original.Triangles.Length;
             Info info;
             if (!Cache.TryGetValue(sig, out info))
@@ -704,9 +704,10 @@ namespace LwfEyeDrops
             BonePose refPose, SlotData white, RegionAttachment whiteAtt, float[] wv,
             float ax, float ay, AtlasRegion meshRegion, out float texel, ManualLogSource log)
         {
-            // The key omits the axis and the pose, so every caller for the same skin and white
-            // gets the first grouping.
-            string con = sd.Hash + "/" + skin.Name + "/" + whiteAtt.Name;
+            // The key holds the white's slot, the axis and the reference pose, because the points
+            // are grouped along the axis in that pose's space.
+            string con = sd.Hash + "/" + skin.Name + "/" + white.Name + "/" + whiteAtt.Name + "/" + ax + "/" + ay +
+                "/" + refPose.A + "/" + refPose.B + "/" + refPose.C + "/" + refPose.D + "/" + refPose.WorldX + "/" + refPose.WorldY;
             List<List<float>> cached;
             if (WhiteCache.TryGetValue(con, out cached)) { texel = TexelCache[con]; return cached; }
             List<float> pts = OpaquePoints(whiteAtt, wv, refPose, meshRegion, 8, out texel, log);

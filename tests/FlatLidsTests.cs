@@ -59,6 +59,48 @@ namespace LwfEyeDrops.Tests
         }
 
         [Fact]
+        public void ASecondLidOnTheSharedWhiteIsBuiltInItsOwnBoneSpace()
+        {
+            using var plugin = new Plugin();
+            // The right lid's slot sits on a turned bone; read once after the left lid, once first.
+            MeshAttachment RightLid(bool rightFirst)
+            {
+                var data = Host.ReadSkeleton(Game.Skeleton("blacksmith_salamander", json =>
+                {
+                    json["bones"].AsArray().Add(new JsonObject { ["name"] = "tilt", ["parent"] = "head", ["rotation"] = 90 });
+                    var slots = json["slots"].AsArray();
+                    slots[6]["bone"] = "tilt";
+                    if (rightFirst) { var right = slots[6]; slots.RemoveAt(6); slots.Insert(5, right); }
+                }));
+                return (MeshAttachment)Game.At(data, "salamander/eye_r_skin", "eye_r_skin");
+            }
+            var afterLeft = RightLid(false);
+            var first = RightLid(true);
+            Assert.True(Rebuilt(first));
+            Assert.Equal(first.Vertices, afterLeft.Vertices);
+            Assert.Equal(first.Triangles, afterLeft.Triangles);
+        }
+
+        [Fact]
+        public void LidsOfOneNameInTwoSlotsAreEachBuiltFromTheirOwnSlot()
+        {
+            using var plugin = new Plugin();
+            var named = Host.ReadSkeleton(Game.Skeleton("blacksmith_salamander"));
+            var renamed = Host.ReadSkeleton(Game.Skeleton("blacksmith_salamander", json =>
+            {
+                json["slots"][6]["attachment"] = "eye_l_skin";
+                var right = json["skins"][0]["attachments"]["salamander/eye_r_skin"].AsObject();
+                var mesh = right["eye_r_skin"];
+                right.Remove("eye_r_skin");
+                right["eye_l_skin"] = mesh;
+            }));
+            var lid = (MeshAttachment)Game.At(named, "salamander/eye_r_skin", "eye_r_skin");
+            var sameName = (MeshAttachment)Game.At(renamed, "salamander/eye_r_skin", "eye_l_skin");
+            Assert.True(Rebuilt(sameName));
+            Assert.Equal(lid.Vertices, sameName.Vertices);
+        }
+
+        [Fact]
         public void MiningGoblinOffLeavesTheGoblinsLidWhileTheSalamandersIsRebuilt()
         {
             using var plugin = new Plugin("[2. Characters]\nMining Goblin = false\n");
