@@ -279,11 +279,13 @@ namespace LwfEyeDrops
                 }
                 foreach (HalfPlane p in planes) poly = Clip(poly, p);
                 if (!faded) { EmitFan(poly, k, float.NegativeInfinity, float.NegativeInfinity); continue; }
-                // Split at fadeTop, where the alpha ramp stops, so the per-vertex
-                // alpha interpolates correctly on each side.
+                // Split at fadeTop and fadeBottom, where the alpha ramp stops, so the per-vertex
+                // alpha interpolates correctly in each part.
                 EmitFan(Clip(poly, new HalfPlane(0, 1, -fadeTop)), k, fadeTop, fadeBottom);
-                // Lower part, y <= fadeTop.
-                EmitFan(Clip(poly, new HalfPlane(0, -1, fadeTop)), k, fadeTop, fadeBottom);
+                // The ramp, fadeBottom <= y <= fadeTop, then the part below it.
+                List<Vector4> lower = Clip(poly, new HalfPlane(0, -1, fadeTop));
+                EmitFan(Clip(lower, new HalfPlane(0, 1, -fadeBottom)), k, fadeTop, fadeBottom);
+                EmitFan(Clip(lower, new HalfPlane(0, -1, fadeBottom)), k, fadeTop, fadeBottom);
             }
             GL.End();
         }
