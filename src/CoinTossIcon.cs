@@ -126,16 +126,16 @@ namespace LwfEyeDrops
 
             // Target pixels per card unit. Positions go through c.ToTarget, while sizes and the
             // bottom row are multiplied by it.
-            const float art = 4f;
+            const float art = PactArt.SuperSample;
             var scale = f.Scale * art;
             // Puts the head centre at slot.HeadX and the eye line at slot.EyeY. Salamander in slot
             // 0: 102.43 - (1666 + 8) × 0.195 = -224.0, and 226.7 - 1860 × 0.195 = -136.0.
-            var pose = c.ToTarget(slot.HeadX - (f.EyeX + f.HeadDx) * f.Scale,
-                                  slot.EyeY - f.EyeY * f.Scale);
-            var x = pose.x;
-            // Rows stack upward from y, so the image spans y to pose.y.
-            var y = pose.y - entry.Height * scale;
-            var buttom = c.Bottom * art;
+            var topLeft = c.ToTarget(slot.HeadX - (f.EyeX + f.HeadDx) * f.Scale,
+                                     slot.EyeY - f.EyeY * f.Scale);
+            var x = topLeft.x;
+            // Rows stack upward from y, so the image spans y to topLeft.y.
+            var y = topLeft.y - entry.Height * scale;
+            var bottom = c.Bottom * art;
 
             // Cells wholly below the bottom row are skipped; cells crossing it
             // are trimmed at that row.
@@ -163,14 +163,14 @@ namespace LwfEyeDrops
                 float v0 = (n / columns * cellSlot + pad) / (float)atlasH;
                 float u1 = u0 + cell / (float)atlasW;
                 float v1 = v0 + cell / (float)atlasH;
-                if (top <= buttom)
+                if (top <= bottom)
                     continue;
-                if (dstY < buttom)
+                if (dstY < bottom)
                 {
                     // v0 moves by the same fraction as dstY so the kept part isn't stretched. A
                     // cell cut at a quarter of its height loses that quarter of its texture.
-                    v0 += (v1 - v0) * (buttom - dstY) / (top - dstY);
-                    dstY = buttom;
+                    v0 += (v1 - v0) * (bottom - dstY) / (top - dstY);
+                    dstY = bottom;
                 }
                 // Texture and position corners go in the same order, so the cell isn't mirrored.
                 GL.TexCoord2(u0, v0); GL.Vertex3(dstX, dstY, 0f);

@@ -100,17 +100,17 @@ namespace LwfEyeDrops
 
             var sprite = PactArt.Compose(original, "BuyFams " + key, c =>
             {
-                const float art = 4f;
+                const float art = PactArt.SuperSample;
                 // The cluster moves as one block: the leftmost edge goes to FrameLeft - c.Left and
                 // the largest bottom to ContentBottom. Spacing between figures is unchanged.
-                var libX = FrameLeft - c.Left - minLeft;
-                var baseY = ContentBottom - maxBottom;
+                var shiftX = FrameLeft - c.Left - minLeft;
+                var shiftY = ContentBottom - maxBottom;
                 foreach (var i in DrawOrder)
                 {
-                    var pose = c.ToTarget(lefts[i] + libX, bottoms[i] + baseY);
+                    var bottomLeft = c.ToTarget(lefts[i] + shiftX, bottoms[i] + shiftY);
                     // scales are card units per skeleton unit, and art turns them into target
                     // pixels.
-                    SpineFigure.Draw(poses[i], scales[i] * art, pose.x, pose.y);
+                    SpineFigure.Draw(poses[i], scales[i] * art, bottomLeft.x, bottomLeft.y);
                 }
                 // Drawn last so the card covers the figures on its side of the slope.
                 PactArt.DrawOriginal(original,
