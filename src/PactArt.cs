@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using BepInEx.Logging;
 using Cysharp.Threading.Tasks;
+using Fams.EditIfFamAdd;
 using HarmonyLib;
 using UnityEngine;
 
@@ -45,20 +46,20 @@ namespace LwfEyeDrops
                 throw new MissingMemberException("PactProperty.Sprite");
 
             harmony.Patch(pactLoad, postfix: new HarmonyMethod(
-                typeof(PactArt), "AfterLoad"));
+                typeof(PactArt), nameof(AfterLoad)));
         }
 
         /// <summary>
         /// Harmony postfix. Only the two exact pact types are handled, not subclasses. Any
         /// exception is logged so the pact's own loading is not interrupted.
         /// </summary>
-        private static void AfterLoad(Pact.PactBase __instance, ref Cysharp.Threading.Tasks.UniTask __result)
+        private static void AfterLoad(Pact.PactBase __instance, ref UniTask __result)
         {
             try
             {
                 if (__instance == null || !EyeDropsPlugin.Enabled.Value) return;
                 Type t = __instance.GetType();
-                Func<Sprite, IReadOnlyList<Fams.EditIfFamAdd.FamType>, Sprite> make;
+                Func<Sprite, IReadOnlyList<FamType>, Sprite> make;
                 if (t == typeof(Pact.Pacts.GetItemPacts.SponsorFamLotteryPact))
                 {
                     // Toggles are read when loading starts. Changing them later does not affect a
@@ -89,7 +90,7 @@ namespace LwfEyeDrops
         // Swap the pact property's Sprite for the redrawn one. Made records the
         // sprites already drawn, so a sprite is never drawn over twice.
         private static void Apply(Pact.PactBase pact,
-            Func<Sprite, IReadOnlyList<Fams.EditIfFamAdd.FamType>, Sprite> make)
+            Func<Sprite, IReadOnlyList<FamType>, Sprite> make)
         {
             // Apply runs inside the continuation, so an uncaught exception would fault the
             // caller's awaited task.
@@ -100,7 +101,7 @@ namespace LwfEyeDrops
                 Sprite s = p.Sprite;
                 if (s == null || Made.Contains(s)) return;
                 var cand = _getCandidates.Invoke(pact, null)
-                    as IReadOnlyList<Fams.EditIfFamAdd.FamType>;
+                    as IReadOnlyList<FamType>;
                 if (cand == null) return;
                 // A null icon leaves the original sprite in place.
                 Sprite icon = make(s, cand);
