@@ -117,28 +117,29 @@ namespace LwfEyeDrops
                 Color32 p = px[i];
                 if (p.a == 0) continue;
                 // De-premultiply back to colour.
-                double inv = p.a / 255.0;
-                double r = p.r / inv, g = p.g / inv, b = p.b / inv;
-                double ks = Skin[0] * r + Skin[1] * g + Skin[2] * b;
-                double ks2 = Shadow[0] * r + Shadow[1] * g + Shadow[2] * b;
+                double alpha = p.a / 255.0;
+                double r = p.r / alpha, g = p.g / alpha, b = p.b / alpha;
+                double skinDot = Skin[0] * r + Skin[1] * g + Skin[2] * b;
+                double shadowDot = Shadow[0] * r + Shadow[1] * g + Shadow[2] * b;
                 // Cramer's rule. a and c are the weights of skin and shadow in the best fit.
-                double a = (ks * sw - ks2 * sh) / det;
-                double c = (ks2 * sk - ks * sh) / det;
+                double a = (skinDot * sw - shadowDot * sh) / det;
+                double c = (shadowDot * sk - skinDot * sh) / det;
                 // A negative weight falls back to projecting onto the other colour alone.
-                if (a < 0) { a = 0; c = ks2 / sw; }
-                if (c < 0) { c = 0; a = ks / sk; }
-                // Example: pure skin gives a=1, c=0 and tri=0, so the pixel is cleared. Black
-                // gives tri=1.
-                double tri = 1 - Math.Max(0, a) - Math.Max(0, c);
-                // A tri below 0.08 is cleared and one above 0.92 is fully kept. tri=0.5 stays 0.5.
-                tri = (tri - 0.08) / 0.84;
-                if (tri <= 0) px[i] = new Color32(0, 0, 0, 0);
+                if (a < 0) { a = 0; c = shadowDot / sw; }
+                if (c < 0) { c = 0; a = skinDot / sk; }
+                // Example: pure skin gives a=1, c=0 and coverage=0, so the pixel is cleared. Black
+                // gives coverage=1.
+                double coverage = 1 - Math.Max(0, a) - Math.Max(0, c);
+                // A coverage below 0.08 is cleared and one above 0.92 is fully kept. coverage=0.5
+                // stays 0.5.
+                coverage = (coverage - 0.08) / 0.84;
+                if (coverage <= 0) px[i] = new Color32(0, 0, 0, 0);
                 else
                 {
-                    if (tri > 1) tri = 1;
+                    if (coverage > 1) coverage = 1;
                     // Colour becomes black, and alpha scales the original alpha, so soft edges
                     // stay soft.
-                    px[i] = new Color32(0, 0, 0, (byte)Math.Round(p.a * tri));
+                    px[i] = new Color32(0, 0, 0, (byte)Math.Round(p.a * coverage));
                     kept++;
                 }
             }
