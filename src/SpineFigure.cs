@@ -214,17 +214,18 @@ namespace LwfEyeDrops
                 TextureRegion region = null;
                 var attachmentColor = Color.white;
 
-                if (attachment is RegionAttachment region2)
+                if (attachment is RegionAttachment regionAttachment)
                 {
                     verts = new float[8];
                     // Four corners as eight floats at stride 2; tris splits the quad into two
                     // triangles.
-                    region2.ComputeWorldVertices(slot, region2.GetOffsets(slotPose), verts, 0, 2);
-                    var i = region2.Sequence.ResolveIndex(slotPose);
-                    uvs = region2.Sequence.GetUVs(i);
-                    region = region2.Sequence.GetRegion(i);
+                    regionAttachment.ComputeWorldVertices(slot, regionAttachment.GetOffsets(slotPose),
+                        verts, 0, 2);
+                    var i = regionAttachment.Sequence.ResolveIndex(slotPose);
+                    uvs = regionAttachment.Sequence.GetUVs(i);
+                    region = regionAttachment.Sequence.GetRegion(i);
                     tris = new[] {0, 1, 2, 2, 3, 0};
-                    attachmentColor = region2.GetColor();
+                    attachmentColor = regionAttachment.GetColor();
                 }
                 else if (attachment is MeshAttachment mesh)
                 {
