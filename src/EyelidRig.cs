@@ -58,8 +58,8 @@ namespace LwfEyeDrops {
                 log.LogWarning($"{sd.Name}: unexpected eye slots, skipped");
                 return;
             }
-            var whiteAtt = white.AttachmentName;
-            var lashAtt = lash.AttachmentName;
+            var whiteName = white.AttachmentName;
+            var lashName = lash.AttachmentName;
             // The clip on the white slot ends at the slot just before lash, so it covers equal and
             // everything up to lash, but not lash itself. For example, white 10, equal 11 and lash
             // 14 give a clip over slots 11 to 13.
@@ -69,30 +69,30 @@ namespace LwfEyeDrops {
             // leaves the data unchanged. The edge cache may still have been filled.
             var plans = new List<Plan>();
             foreach (var skin in sd.Skins) {
-                var source = skin.GetAttachment(lash.Index, lashAtt) as MeshAttachment;
-                var droop = skin.GetAttachment(white.Index, whiteAtt);
+                var source = skin.GetAttachment(lash.Index, lashName) as MeshAttachment;
+                var whiteAtt = skin.GetAttachment(white.Index, whiteName);
                 // Skins without the weighted lash mesh or the white attachment are skipped, and so
                 // are linked meshes.
                 if (source == null || source.Bones == null
-                    || source.SourceMesh != null || droop == null) continue;
+                    || source.SourceMesh != null || whiteAtt == null) continue;
                 // The moved white attachment is stored in equal under the white name. An existing
                 // entry there would be overwritten.
-                if (skin.GetAttachment(equal.Index, whiteAtt) != null)
+                if (skin.GetAttachment(equal.Index, whiteName) != null)
                     throw new InvalidOperationException("name clash in " + skin.Name);
-                var plan = Build(sd, skin, lash, source, endSlot, white, droop);
+                var plan = Build(sd, skin, lash, source, endSlot, white, whiteAtt);
                 plan.Skin = skin;
                 plans.Add(plan);
             }
             if (plans.Count == 0) return;
 
-            var bones = MoveWhiteTimelines(sd, white.Index, equal.Index, whiteAtt);
+            var bones = MoveWhiteTimelines(sd, white.Index, equal.Index, whiteName);
             foreach (var p in plans) {
-                p.Skin.SetAttachment(lash.Index, lashAtt, p.Mesh);
-                p.Skin.SetAttachment(white.Index, whiteAtt, p.Clip);
-                p.Skin.SetAttachment(equal.Index, whiteAtt, p.White);
+                p.Skin.SetAttachment(lash.Index, lashName, p.Mesh);
+                p.Skin.SetAttachment(white.Index, whiteName, p.Clip);
+                p.Skin.SetAttachment(equal.Index, whiteName, p.White);
             }
             // In the setup pose, equal now shows the white state that white used to show.
-            equal.AttachmentName = whiteAtt;
+            equal.AttachmentName = whiteName;
             // The new timeline lists are built from the old ones and are only installed once all
             // attachments are in place.
             foreach (var kv in bones)
@@ -167,9 +167,8 @@ namespace LwfEyeDrops {
             var clip = BuildClip(setup, lash, mesh, endSlot);
             // MoveDroop runs after BuildClip because it removes lash triangles. Locate in
             // BuildClip needs the full split mesh.
-            var moved = whiteAtt as RegionAttachment == null ? whiteAtt
-                : MoveDroop(setup, lash, mesh, pairs, white,
-                            (RegionAttachment)whiteAtt);
+            var moved = whiteAtt is RegionAttachment region
+                ? MoveDroop(setup, lash, mesh, pairs, white, region) : whiteAtt;
             return new Plan { Mesh = mesh, Clip = clip, White = moved, Edges = pairs.Length / 2 };
         }
 
@@ -189,7 +188,7 @@ namespace LwfEyeDrops {
             // count as stretching.
             var setup = LocalVerts(sk, slotIndex, m);
 
-            var ratio = new Dictionary<long, float>();
+            var bestRatio = new Dictionary<long, float>();
             var verts = new Dictionary<long, float[]>();
             var tris = m.Triangles;
             foreach (var anim in sd.Animations) {
@@ -210,14 +209,14 @@ namespace LwfEyeDrops {
                         // Local vertices are computed at most once per sample, and only when an
                         // edge has nonzero setup length.
                         if (cur == null) cur = LocalVerts(sk, slotIndex, m);
-                        float ratio2 = Len(cur, a, b) / s;
-                        if (ratio2 < StretchThreshold) continue;
+                        float ratio = Len(cur, a, b) / s;
+                        if (ratio < StretchThreshold) continue;
                         var k = Key(a, b);
                         float best;
                         // For each edge, the sample with the highest ratio is kept. With a setup
                         // length of 10, an animated length of 15 reaches the threshold.
-                        if (!ratio.TryGetValue(k, out best) || best < ratio2) {
-                            ratio[k] = ratio2;
+                        if (!bestRatio.TryGetValue(k, out best) || best < ratio) {
+                            bestRatio[k] = ratio;
                             verts[k] = cur;
                         }
                     }
@@ -432,33 +431,32 @@ namespace LwfEyeDrops {
             ux /= len; uy /= len;
             float vx = uy, vy = -ux;
             if ((cx - ax) * vx + (cy - ay) * vy < 0) { vx = -vx; vy = -vy; }
-            float lo = float.MaxValue, hi = float.MinValue, lw = float.MaxValue, lw2 = float.MinValue;
+            float vMin = float.MaxValue, vMax = float.MinValue, uMin = float.MaxValue, uMax = float.MinValue;
             for (int i = 0; i < n0; i++) {
-                float u = setup[i * 2] * vx + setup[i * 2 + 1] * vy;
-                float w = setup[i * 2] * ux + setup[i * 2 + 1] * uy;
-                lo = Math.Min(lo, u); hi = Math.Max(hi, u);
-                lw = Math.Min(lw, w); lw2 = Math.Max(lw2, w);
+                float alongV = setup[i * 2] * vx + setup[i * 2 + 1] * vy;
+                float alongU = setup[i * 2] * ux + setup[i * 2 + 1] * uy;
+                vMin = Math.Min(vMin, alongV); vMax = Math.Max(vMax, alongV);
+                uMin = Math.Min(uMin, alongU); uMax = Math.Max(uMax, alongU);
             }
             // If the mesh spans 100 along v, the box extends 60 beyond each side along v, 30
             // beyond the maximum along u and 120 beyond the minimum.
-            float pad = (hi - lo) * 0.6f;
-            lo -= pad;
-            float plo = lo, phi = hi + pad;
-            float ph = lw2 + pad * 0.5f;
-            float pw = lw - pad * 2f;
-            var ba = slot.Bone;
+            float pad = (vMax - vMin) * 0.6f;
+            float plo = vMin - pad, phi = vMax + pad;
+            float ph = uMax + pad * 0.5f;
+            float pw = uMin - pad * 2f;
+            var slotBone = slot.Bone;
             // The parameter order is swapped here: the v axis goes in as AddFixed's first axis.
-            AddFixed(bones, verts, ba, plo, ph, vx, vy, ux, uy); count++;
-            AddFixed(bones, verts, ba, plo, pw, vx, vy, ux, uy); count++;
-            AddFixed(bones, verts, ba, phi, pw, vx, vy, ux, uy); count++;
-            AddFixed(bones, verts, ba, phi, ph, vx, vy, ux, uy); count++;
+            AddFixed(bones, verts, slotBone, plo, ph, vx, vy, ux, uy); count++;
+            AddFixed(bones, verts, slotBone, plo, pw, vx, vy, ux, uy); count++;
+            AddFixed(bones, verts, slotBone, phi, pw, vx, vy, ux, uy); count++;
+            AddFixed(bones, verts, slotBone, phi, ph, vx, vy, ux, uy); count++;
             // Each lash line is cut into the box edge at ph as a notch. Line B comes before line A
             // and each runs from high U to low U, so the outline stays one polygon.
             foreach (var line in new[] { LashLineB, LashLineA }) {
                 int n = line.Length / 2;
                 float x0, y0;
                 UvToWorld(mesh, setup, line[(n - 1) * 2], line[(n - 1) * 2 + 1], out x0, out y0);
-                AddFixed(bones, verts, ba, x0 * vx + y0 * vy, ph, vx, vy, ux, uy); count++;
+                AddFixed(bones, verts, slotBone, x0 * vx + y0 * vy, ph, vx, vy, ux, uy); count++;
                 for (int i = n - 1; i >= 0; i--) {
                     // Lash line points are skinned to the mesh, so the clip edge follows the
                     // animated lid.
@@ -467,7 +465,7 @@ namespace LwfEyeDrops {
                     count++;
                 }
                 UvToWorld(mesh, setup, line[0], line[1], out x0, out y0);
-                AddFixed(bones, verts, ba, x0 * vx + y0 * vy, ph, vx, vy, ux, uy); count++;
+                AddFixed(bones, verts, slotBone, x0 * vx + y0 * vy, ph, vx, vy, ux, uy); count++;
             }
             var clip = new ClippingAttachment("lwf_eyelid_clip");
             clip.EndSlot = endSlot;
@@ -495,8 +493,8 @@ namespace LwfEyeDrops {
             int[] mt = new[] { t0, t1, t2 }; float[] wt = new[] { w0, w1, w2 };
             for (int q = 0; q < 3; q++) {
                 if (Math.Abs(wt[q]) < 1e-5f) continue;
-                int bones2 = mesh.Bones[start[mt[q]]];
-                for (int i = 0; i < bones2; i++) {
+                int boneCount = mesh.Bones[start[mt[q]]];
+                for (int i = 0; i < boneCount; i++) {
                     int p = voff[mt[q]] + i * 3;
                     bones.Add(mesh.Bones[start[mt[q]] + 1 + i]);
                     verts.Add(mesh.Vertices[p]); verts.Add(mesh.Vertices[p + 1]);
@@ -602,26 +600,26 @@ namespace LwfEyeDrops {
             // it.
             if (region == null || host == null || region.page != host.page)
                 return whiteAtt;
-            var r = PageRegion(region);
+            var pageRegion = PageRegion(region);
 
             var nb = new List<int>();
             var nv = new List<float>();
             var nu = new List<float>();
             var ni = new List<int>();
             var slot = sk.Slots.Items[white.Index];
-            var local = new float[8];
+            var world = new float[8];
             whiteAtt.ComputeWorldVertices(slot,
-                whiteAtt.GetOffsets(slot.AppliedPose), local, 0, 2);
-            var q0 = whiteAtt.Sequence.GetUVs(0);
+                whiteAtt.GetOffsets(slot.AppliedPose), world, 0, 2);
+            var whiteUVs = whiteAtt.Sequence.GetUVs(0);
             for (int i = 0; i < 4; i++) {
                 float x, y;
-                slot.Bone.AppliedPose.WorldToLocal(local[i * 2], local[i * 2 + 1], out x, out y);
+                slot.Bone.AppliedPose.WorldToLocal(world[i * 2], world[i * 2 + 1], out x, out y);
                 nb.Add(1); nb.Add(slot.Bone.Data.Index);
                 nv.Add(x); nv.Add(y); nv.Add(1);
-                nu.Add(q0[i * 2]);
+                nu.Add(whiteUVs[i * 2]);
                 // PageRegion sets v to 1 and v2 to 0, so a region V of r maps to page V 1 - r.
                 // Storing 1 - q reproduces page V q.
-                nu.Add(1 - q0[i * 2 + 1]);
+                nu.Add(1 - whiteUVs[i * 2 + 1]);
             }
             // Vertices 0 to 3 are the white quad, bone-local to the white slot's bone with weight
             // 1.
@@ -643,7 +641,7 @@ namespace LwfEyeDrops {
                 ni.Add(at);
             }
             var seq = new Sequence(mesh.Sequence);
-            seq.Regions[0] = r;
+            seq.Regions[0] = pageRegion;
             var dropped = new MeshAttachment(whiteAtt.Name, seq);
             dropped.Bones = nb.ToArray();
             dropped.Vertices = nv.ToArray();
