@@ -24,7 +24,7 @@ namespace LwfEyeDrops {
         const string LashSlotKey = "f_face_eyelash";
         const string WhiteSlotKey = "f_face_eyewhite";
         const string EqSlotKey = "f_face_==";
-        const string SkipAnimationKey = "spawn";
+        internal const string SkipAnimationKey = "spawn";
         /// animated length / setup length at or above this counts as stretched
         const float StretchThreshold = 1.5f;
         const float SampleStep = 1f / 30f;

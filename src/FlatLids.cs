@@ -17,7 +17,7 @@ namespace LwfEyeDrops
         /// In the lowest frame, a vertex moving less than 15% of Travel is fixed and one moving
         /// more than 60% is moving; anything between is neither.
         /// </summary>
-        private const float SlideOverlap = 0.15f;
+        private const float FixedThreshold = 0.15f;
         private const float TrimMargin = 0.02f;
         private const int StripCount = 6;
 
@@ -850,20 +850,20 @@ namespace LwfEyeDrops
                 lo = Math.Min(lo, dr[i]); hi = Math.Max(hi, dr[i]);
             }
             var strips = new List<float[]>();
-            float f = (hi - lo) / 6f;
+            float f = (hi - lo) / StripCount;
             // A single point, or points with identical projections, gives no strips.
             if (f <= 0f) return strips;
             // Lid-edge envelope: shared by all six bands to keep the cover a single
             // straight edge (no zigzag from bands stopping at slightly different points).
-            var envM = new float[7];
-            for (int k = 0; k <= 6; k++)
+            var envM = new float[StripCount + 1];
+            for (int k = 0; k <= StripCount; k++)
             {
                 float g = lo + k * f; float bestTan = float.NaN;
                 for (int i = 0; i < n; i++)
                     if (Math.Abs(dr[i] - g) <= f * 0.25f && !(bestTan <= dm[i])) bestTan = dm[i];
                 envM[k] = bestTan;
             }
-            for (int b = 0; b < 6; b++)
+            for (int b = 0; b < StripCount; b++)
             {
                 float u0 = lo + b * f, u1 = u0 + f;
                 float mmin = float.MaxValue; bool hit = false;
@@ -882,7 +882,7 @@ namespace LwfEyeDrops
                 // g normalises the edge normal (-env, 1): env 0.75 gives g 1.25.
                 float g = (float)Math.Sqrt(1 + env * env);
 
-                float qu0 = b == 0 ? u0 - side : u0, qu1 = b == 5 ? u1 + side : u1;
+                float qu0 = b == 0 ? u0 - side : u0, qu1 = b == StripCount - 1 ? u1 + side : u1;
                 strips.Add(new[] { ax, ay, qu0, -ax, -ay, -qu1, (-env*ax+mx)/g, (-env*ay+my)/g,
                     (m0-env*u0)/g - margin, qu0, qu1, m0+env*(qu0-u0)-margin*g, m0+env*(qu1-u0)-margin*g });
             }
@@ -1086,7 +1086,7 @@ namespace LwfEyeDrops
             float lowMove = 0f;
             foreach (Spine.Animation a in sd.Animations)
             {
-                if (a.Name.IndexOf("spawn", StringComparison.Ordinal) >= 0) continue;
+                if (a.Name.IndexOf(EyelidRig.SkipAnimationKey, StringComparison.Ordinal) >= 0) continue;
                 // The epsilon keeps a duration such as 0.9999999 from losing its last frame.
                 int frames = (int)Math.Floor(a.Duration * 30f + 0.0001f);
                 for (int f = 0; f <= frames; f++)
@@ -1115,7 +1115,7 @@ namespace LwfEyeDrops
             var moving = new bool[n];
             for (int i = 0; i < n; i++)
             {
-                fixd[i] = disp[i] < travel * SlideOverlap;
+                fixd[i] = disp[i] < travel * FixedThreshold;
                 moving[i] = disp[i] > travel * 0.6f;
             }
             return new Info { Rest = rest, Low = low, Fixed = fixd, Moving = moving, Travel = travel };
