@@ -67,12 +67,12 @@ namespace LwfEyeDrops
         }
 
         /// <summary>
-        /// V is one working vertex: U, flipped Vv, the rest (R) and lowest-frame (L) positions in
+        /// One working vertex: U, the flipped V, the rest (R) and lowest-frame (L) positions in
         /// reference-bone space, and x, y, weight triples per bone.
         /// </summary>
-        private sealed class V
+        private sealed class Vertex
         {
-            public float U, Vv, Rx, Ry, Lx, Ly;
+            public float U, FlippedV, Rx, Ry, Lx, Ly;
             public readonly List<int> Bones = new List<int>();
             public readonly List<float> Data = new List<float>();
         }
@@ -161,12 +161,13 @@ namespace LwfEyeDrops
             BonePose refPose = EyelidRig.RefBone(sk, slot.Index).AppliedPose;
 
             int n = original.WorldVerticesLength / 2;
-            var vs = new List<V>();
+            var vs = new List<Vertex>();
             float[] uv = original.Sequence.GetUVs(0);
             for (int i = 0, b = 0, vi = 0; i < n; i++)
             {
-                // Vv stores the vertical UV as 1 - v, and every reader turns it back with 1 - Vv.
-                var v = new V { U = uv[i * 2], Vv = 1f - uv[i * 2 + 1],
+                // FlippedV stores the vertical UV as 1 - v, and every reader turns it back with
+                // 1 - FlippedV.
+                var v = new Vertex { U = uv[i * 2], FlippedV = 1f - uv[i * 2 + 1],
                     Rx = info.Rest[i * 2], Ry = info.Rest[i * 2 + 1],
                     Lx = info.Low[i * 2], Ly = info.Low[i * 2 + 1] };
                 // Bones holds, per vertex, a count followed by that many bone indices, and
@@ -459,7 +460,7 @@ namespace LwfEyeDrops
                         // retraction. With a parent, it moves along the retraction by the parent's
                         // measured thickness; without a thickness, it sits 15% past the copy from
                         // its parent (Blend weights -0.15 and 1.15).
-                        V v = atRest ? Shifted(sk, refPose, vs[p], 0f, 0f)
+                        Vertex v = atRest ? Shifted(sk, refPose, vs[p], 0f, 0f)
                             : !parent.TryGetValue(p, out int par) ? Shifted(sk, refPose, vs[p], sx, sy)
                             : thick != null ? Shifted(sk, refPose, vs[p],
                                 sub_x / tlen * thick[par], sub_y / tlen * thick[par])
@@ -473,7 +474,7 @@ namespace LwfEyeDrops
                         // 3 gives a = 1, b = 0 and so the head UV (hu[6], hu[7]).
                         float a = (ox * pvy - oy * pvx) / det, b = (pux * oy - puy * ox) / det;
                         v.U = hu[0] + a * (hu[6] - hu[0]) + b * (hu[2] - hu[0]);
-                        v.Vv = 1f - (hu[1] + a * (hu[7] - hu[1]) + b * (hu[3] - hu[1]));
+                        v.FlippedV = 1f - (hu[1] + a * (hu[7] - hu[1]) + b * (hu[3] - hu[1]));
                         m = Add(vs, v);
                         cornered[p] = m;
                     }
@@ -521,7 +522,7 @@ namespace LwfEyeDrops
             for (int i = 0; i < remap.Length; i++) remap[i] = i < n ? i : -1;
             int len = n;
             foreach (int t in newTri) if (remap[t] < 0) remap[t] = len++;
-            var compact = new V[len];
+            var compact = new Vertex[len];
             for (int i = 0; i < vs.Count; i++) if (remap[i] >= 0) compact[remap[i]] = vs[i];
             var nb = new List<int>();
             var dat = new List<float>();
@@ -532,7 +533,7 @@ namespace LwfEyeDrops
                 nb.AddRange(compact[i].Bones);
                 dat.AddRange(compact[i].Data);
                 uvs[i * 2] = compact[i].U;
-                uvs[i * 2 + 1] = compact[i].Vv;
+                uvs[i * 2 + 1] = compact[i].FlippedV;
             }
 
             MeshAttachment mesh = EyelidRig.CloneMesh(original);
@@ -550,17 +551,17 @@ namespace LwfEyeDrops
                 WhiteKey = white != null ? white.AttachmentName : null, WhiteMesh = whiteMesh };
         }
 
-        private static int Add(List<V> vs, V v) { vs.Add(v); return vs.Count - 1; }
+        private static int Add(List<Vertex> vs, Vertex v) { vs.Add(v); return vs.Count - 1; }
 
         /// <summary>
         /// AddCopy places a vertex at pv's rest position with pv's UV but bound to the donor's
         /// bones, so it follows the moving lid.
         /// </summary>
-        private static int AddCopy(Skeleton sk, BonePose refPose, List<V> vs, int pv, int donor,
+        private static int AddCopy(Skeleton sk, BonePose refPose, List<Vertex> vs, int pv, int donor,
             Dictionary<int, int> parent)
         {
-            V c = Shifted(sk, refPose, vs[donor], vs[pv].Rx - vs[donor].Rx, vs[pv].Ry - vs[donor].Ry);
-            c.U = vs[pv].U; c.Vv = vs[pv].Vv;
+            Vertex c = Shifted(sk, refPose, vs[donor], vs[pv].Rx - vs[donor].Rx, vs[pv].Ry - vs[donor].Ry);
+            c.U = vs[pv].U; c.FlippedV = vs[pv].FlippedV;
             int m = Add(vs, c);
             parent[m] = pv;
             return m;
@@ -571,9 +572,9 @@ namespace LwfEyeDrops
         /// The offset becomes a world delta, which is then mapped into each bone's frame through
         /// the inverse of that bone's A, B, C, D matrix.
         /// </summary>
-        private static V Shifted(Skeleton sk, BonePose refPose, V from, float sx, float sy)
+        private static Vertex Shifted(Skeleton sk, BonePose refPose, Vertex from, float sx, float sy)
         {
-            V c = new V { U = from.U, Vv = from.Vv };
+            Vertex c = new Vertex { U = from.U, FlippedV = from.FlippedV };
             c.Rx = from.Rx + sx; c.Ry = from.Ry + sy;
             c.Lx = from.Lx + sx; c.Ly = from.Ly + sy;
             float ox, oy; refPose.LocalToWorld(from.Rx, from.Ry, out ox, out oy);
@@ -596,7 +597,7 @@ namespace LwfEyeDrops
         /// points whose projection on (ax, ay) is at least limit; otherwise it keeps those at most
         /// limit. Crossing points are appended to vs.
         /// </summary>
-        private static List<int> Clip(List<V> vs, List<int> poly, float ax, float ay,
+        private static List<int> Clip(List<Vertex> vs, List<int> poly, float ax, float ay,
             float limit, bool keepAbove)
         {
             if (limit == float.MinValue || limit == float.MaxValue) return poly;
@@ -620,14 +621,14 @@ namespace LwfEyeDrops
         /// = 0.25 with both vertices on bone 4 at weight 1 gives one entry of weight 1 and offset
         /// 0.75a + 0.25b.
         /// </summary>
-        private static V Blend(V a, V b, float t)
+        private static Vertex Blend(Vertex a, Vertex b, float t)
         {
-            var v = new V { Rx = a.Rx + (b.Rx - a.Rx) * t, Ry = a.Ry + (b.Ry - a.Ry) * t,
+            var v = new Vertex { Rx = a.Rx + (b.Rx - a.Rx) * t, Ry = a.Ry + (b.Ry - a.Ry) * t,
                 Lx = a.Lx + (b.Lx - a.Lx) * t, Ly = a.Ly + (b.Ly - a.Ly) * t,
-                U = a.U + (b.U - a.U) * t, Vv = a.Vv + (b.Vv - a.Vv) * t };
+                U = a.U + (b.U - a.U) * t, FlippedV = a.FlippedV + (b.FlippedV - a.FlippedV) * t };
             for (int src = 0; src < 2; src++)
             {
-                V p = src == 0 ? a : b;
+                Vertex p = src == 0 ? a : b;
                 float w = src == 0 ? 1f - t : t;
                 for (int i = 0; i < p.Bones.Count; i++)
                 {
@@ -895,7 +896,7 @@ namespace LwfEyeDrops
         /// each records where its first opaque run ends. The median ray is used, so {0, 3.5, 4}
         /// gives 3.5, and a ray that never hits gives 0.
         /// </summary>
-        private static Dictionary<int, float> ArcThickness(List<V> vs, int n, Dictionary<int, int> copyOf,
+        private static Dictionary<int, float> ArcThickness(List<Vertex> vs, int n, Dictionary<int, int> copyOf,
             Color32[] px, int w, int h, float ax, float ay, float mx, float my)
         {
             // Least-squares affine map from local coordinates to texels.
@@ -903,7 +904,7 @@ namespace LwfEyeDrops
             double sux = 0, suy = 0, su = 0, svx = 0, svy = 0, sv = 0;
             for (int i = 0; i < n; i++)
             {
-                double x = vs[i].Rx, y = vs[i].Ry, pu = vs[i].U * w, pv = (1f - vs[i].Vv) * h;
+                double x = vs[i].Rx, y = vs[i].Ry, pu = vs[i].U * w, pv = (1f - vs[i].FlippedV) * h;
                 sxx += x * x; sxy += x * y; syy += y * y; sumX += x; sumY += y; cnt++;
                 sux += pu * x; suy += pu * y; su += pu;
                 svx += pv * x; svy += pv * y; sv += pv;
@@ -922,7 +923,7 @@ namespace LwfEyeDrops
             var tri = new float[3];
             foreach (var kv in copyOf)
             {
-                V v = vs[kv.Key];
+                Vertex v = vs[kv.Key];
                 for (int c = 0; c < 3; c++)
                 {
                     float sx = v.Rx + ax * (c - 1) * scale * .6f, sy = v.Ry + ay * (c - 1) * scale * .6f;
@@ -972,14 +973,14 @@ namespace LwfEyeDrops
         /// bounding box plus half a texel and is mapped back to local space by a least-squares fit.
         /// It returns the number of quads added.
         /// </summary>
-        private static int DarkLines(Skeleton sk, BonePose refPose, List<V> vs, List<int> still3, Color32[] px, int w, int h, List<int> tris)
+        private static int DarkLines(Skeleton sk, BonePose refPose, List<Vertex> vs, List<int> still3, Color32[] px, int w, int h, List<int> tris)
         {
             var inBlade = new HashSet<long>();
             for (int i = 0; i < still3.Count; i += 3)
             {
-                V a = vs[still3[i]], b = vs[still3[i + 1]], c = vs[still3[i + 2]];
-                float au = a.U * w, av = (1 - a.Vv) * h, bu = b.U * w, bv = (1 - b.Vv) * h;
-                float cu = c.U * w, cv = (1 - c.Vv) * h;
+                Vertex a = vs[still3[i]], b = vs[still3[i + 1]], c = vs[still3[i + 2]];
+                float au = a.U * w, av = (1 - a.FlippedV) * h, bu = b.U * w, bv = (1 - b.FlippedV) * h;
+                float cu = c.U * w, cv = (1 - c.FlippedV) * h;
                 float den = (bv - cv) * (au - cu) + (cu - bu) * (av - cv);
                 if (Math.Abs(den) < 1e-9f) continue;
                 int x0 = (int)Math.Floor(Math.Min(au, Math.Min(bu, cu))), x1 = (int)Math.Ceiling(Math.Max(au, Math.Max(bu, cu)));
@@ -1005,7 +1006,7 @@ namespace LwfEyeDrops
             var seen = new HashSet<int>();
             foreach (int i in still3) if (seen.Add(i))
             {
-                double a = vs[i].U * w, b = (1 - vs[i].Vv) * h;
+                double a = vs[i].U * w, b = (1 - vs[i].FlippedV) * h;
                 suu += a * a; suv += a * b; svv += b * b; sumU += a; sumV += b; cnt++;
                 sxu += vs[i].Rx * a; sxv += vs[i].Rx * b; sumX += vs[i].Rx;
                 syu += vs[i].Ry * a; syv += vs[i].Ry * b; sumY += vs[i].Ry;
@@ -1014,7 +1015,7 @@ namespace LwfEyeDrops
             if (Math.Abs(det) < 1e-9) return 0;
             double[] cu2 = Solve3(suu, suv, sumU, suv, svv, sumV, sumU, sumV, cnt, sxu, sxv, sumX, det);
             double[] cv2 = Solve3(suu, suv, sumU, suv, svv, sumV, sumU, sumV, cnt, syu, syv, sumY, det);
-            V source = vs[still3[0]];
+            Vertex source = vs[still3[0]];
             int edits = 0;
             var stack = new Stack<long>();
             while (inBlade.Count > 0)
@@ -1047,8 +1048,8 @@ namespace LwfEyeDrops
                     float rx = (float)(cu2[0] * us[k] + cu2[1] * vss[k] + cu2[2]);
                     float ry = (float)(cv2[0] * us[k] + cv2[1] * vss[k] + cv2[2]);
                     // New vertices borrow the bones of the first still vertex.
-                    V added = Shifted(sk, refPose, source, rx - source.Rx, ry - source.Ry);
-                    added.U = us[k] / w; added.Vv = 1 - vss[k] / h;
+                    Vertex added = Shifted(sk, refPose, source, rx - source.Rx, ry - source.Ry);
+                    added.U = us[k] / w; added.FlippedV = 1 - vss[k] / h;
                     nv[k] = Add(vs, added);
                 }
                 tris.Add(nv[0]); tris.Add(nv[1]); tris.Add(nv[2]);
