@@ -272,18 +272,18 @@ namespace LwfEyeDrops
             if (Math.Abs(det) < 1e-12f) return null;
 
             // Both cards travel in a common direction; their mean displacement is the retraction.
-            float sub_x = 0, sub_y = 0;
+            float retractX = 0, retractY = 0;
             // Only moving vertices count. The sum is normalised right after, so only its direction
             // is used.
-            for (int i = 0; i < n; i++) if (info.Moving[i]) { sub_x += info.Low[i*2] - info.Rest[i*2]; sub_y += info.Low[i*2+1] - info.Rest[i*2+1]; }
-            float tlen = (float)Math.Sqrt(sub_x * sub_x + sub_y * sub_y);
-            if (tlen <= 0f) return null;
+            for (int i = 0; i < n; i++) if (info.Moving[i]) { retractX += info.Low[i*2] - info.Rest[i*2]; retractY += info.Low[i*2+1] - info.Rest[i*2+1]; }
+            float retractLength = (float)Math.Sqrt(retractX * retractX + retractY * retractY);
+            if (retractLength <= 0f) return null;
             // (tx, ty) is the retraction turned a quarter turn counter-clockwise, which is the
             // axis across the lid; a retraction of (0, -1) gives t = (1, 0).
-            float tx = -sub_y / tlen, ty = sub_x / tlen;
+            float tx = -retractY / retractLength, ty = retractX / retractLength;
             // This is the push for unparented moving corners: Travel 20 gives 0.8 along the
             // retraction.
-            float sx = sub_x / tlen * info.Travel * Overlap, sy = sub_y / tlen * info.Travel * Overlap;
+            float sx = retractX / retractLength * info.Travel * Overlap, sy = retractY / retractLength * info.Travel * Overlap;
             // These sentinels make Clip return its input unchanged, so without a white attachment
             // nothing is clipped.
             float travelMin = float.MinValue, travelMax = float.MaxValue;
@@ -291,9 +291,9 @@ namespace LwfEyeDrops
             MeshAttachment whiteMesh = null;
             if (whiteAtt != null)
             {
-                Slot wsl = sk.Slots.Items[white.Index];
+                Slot whiteSlot = sk.Slots.Items[white.Index];
                 var whiteWv = new float[8];
-                whiteAtt.ComputeWorldVertices(wsl, whiteAtt.GetOffsets(wsl.AppliedPose), whiteWv, 0, 2);
+                whiteAtt.ComputeWorldVertices(whiteSlot, whiteAtt.GetOffsets(whiteSlot.AppliedPose), whiteWv, 0, 2);
                 travelMin = float.MaxValue; travelMax = float.MinValue;
                 for (int i = 0; i < 4; i++)
                 {
@@ -309,48 +309,48 @@ namespace LwfEyeDrops
                         float proj = vs[i].Rx * tx + vs[i].Ry * ty;
                         basis = Math.Min(basis, proj); apex = Math.Max(apex, proj);
                     }
-                float cstep = 0f;
-                Spine.AtlasRegion crescentRegion = original.Sequence.GetRegion(0) as Spine.AtlasRegion;
-                var vw = slide ? VisibleWhite(sd, skin, sk, refPose, white, whiteAtt, whiteWv, tx, ty,
-                    crescentRegion, out cstep, log) : null;
-                if (vw != null && apex > basis)
+                float texelStep = 0f;
+                Spine.AtlasRegion lidRegion = original.Sequence.GetRegion(0) as Spine.AtlasRegion;
+                var whiteGroups = slide ? VisibleWhite(sd, skin, sk, refPose, white, whiteAtt, whiteWv, tx, ty,
+                    lidRegion, out texelStep, log) : null;
+                if (whiteGroups != null && apex > basis)
                 {
-                    float cap = sub_x / tlen;
-                    float cap_y = sub_y / tlen;
-                    float sclip = float.MaxValue, eclip = float.MinValue;
+                    float mx = retractX / retractLength;
+                    float my = retractY / retractLength;
+                    float clipStart = float.MaxValue, clipEnd = float.MinValue;
                     var strips = new List<float>();
-                    // vw alternates between each group's opaque white points and the subset of
-                    // them not covered by eye art drawn above.
-                    for (int k = 0; k < vw.Count; k += 2)
+                    // whiteGroups alternates between each group's opaque white points and the
+                    // subset of them not covered by eye art drawn above.
+                    for (int k = 0; k < whiteGroups.Count; k += 2)
                     {
-                        List<float> pts = vw[k], still = vw[k + 1];
+                        List<float> pts = whiteGroups[k], still = whiteGroups[k + 1];
                         if (still.Count == 0) continue;
-                        float basis_s = float.MaxValue, basis_e = float.MinValue, apex_s = float.MinValue;
+                        float groupStart = float.MaxValue, groupEnd = float.MinValue, groupApex = float.MinValue;
                         for (int i = 0; i < still.Count; i += 2)
                         {
                             float s = still[i] * tx + still[i + 1] * ty;
-                            basis_s = Math.Min(basis_s, s); basis_e = Math.Max(basis_e, s);
+                            groupStart = Math.Min(groupStart, s); groupEnd = Math.Max(groupEnd, s);
                         }
                         for (int i = 0; i < pts.Count; i += 2)
-                            apex_s = Math.Max(apex_s, pts[i] * cap + pts[i + 1] * cap_y);
-                        foreach (var st in Strips(still, tx, ty, cap, cap_y, cstep * TopMargin, cstep * SideMargin))
+                            groupApex = Math.Max(groupApex, pts[i] * mx + pts[i + 1] * my);
+                        foreach (var st in Strips(still, tx, ty, mx, my, texelStep * TopMargin, texelStep * SideMargin))
                         {
                             // f and fx are the band's ends across the lid, and st[11] and st[12]
                             // are the cover edge at those ends. g reaches 1.5 texel steps past the
                             // group's farthest point along the retraction, and each quad spans
                             // from the cover edge to g.
-                            float f = st[9], fx = st[10], g = apex_s + cstep * 1.5f;
-                            strips.AddRange(new[] { f * tx + st[11] * cap, f * ty + st[11] * cap_y,
-                                fx * tx + st[12] * cap, fx * ty + st[12] * cap_y,
-                                fx * tx + g * cap, fx * ty + g * cap_y,
-                                f * tx + g * cap, f * ty + g * cap_y });
+                            float f = st[9], fx = st[10], g = groupApex + texelStep * 1.5f;
+                            strips.AddRange(new[] { f * tx + st[11] * mx, f * ty + st[11] * my,
+                                fx * tx + st[12] * mx, fx * ty + st[12] * my,
+                                fx * tx + g * mx, fx * ty + g * my,
+                                f * tx + g * mx, f * ty + g * my });
                         }
-                        float overlap = Math.Min(basis_e, apex) - Math.Max(basis_s, basis);
+                        float overlap = Math.Min(groupEnd, apex) - Math.Max(groupStart, basis);
                         // A group counts only if the fixed vertices span at least 30% of its
                         // width. A group over 0..10 with a fixed span of 8..20 overlaps by 2,
                         // which is less than 3, so it is skipped.
-                        if (overlap < (basis_e - basis_s) * 0.3f) continue;
-                        sclip = Math.Min(sclip, basis_s); eclip = Math.Max(eclip, basis_e);
+                        if (overlap < (groupEnd - groupStart) * 0.3f) continue;
+                        clipStart = Math.Min(clipStart, groupStart); clipEnd = Math.Max(clipEnd, groupEnd);
                         var copy = new List<float>(still);
                         // Region slots drawn between the white and the lid add their opaque pixels
                         // to the cut when the pixels' mean lies inside the group's span. Those
@@ -365,48 +365,48 @@ namespace LwfEyeDrops
                             var clipWv = new float[8];
                             att.ComputeWorldVertices(clip, att.GetOffsets(clip.AppliedPose), clipWv, 0, 2);
                             float mean = 0;
-                            var cut = OpaquePoints(att, clipWv, refPose, crescentRegion, 128, out _, log);
+                            var cut = OpaquePoints(att, clipWv, refPose, lidRegion, 128, out _, log);
                             if (cut == null) continue;
                             // Each of the Count / 2 points carries weight 2 / Count, so the total
                             // is the mean projection.
                             for (int i = 0; i < cut.Count; i += 2) mean += (cut[i]*tx + cut[i+1]*ty) * 2f / cut.Count;
-                            if (mean < basis_s || mean > basis_e) continue;
+                            if (mean < groupStart || mean > groupEnd) continue;
                             for (int i = 0; i < cut.Count; i += 2)
                             {
-                                copy.Add(cut[i] - cap*cstep);
-                                copy.Add(cut[i + 1] - cap_y*cstep);
+                                copy.Add(cut[i] - mx*texelStep);
+                                copy.Add(cut[i + 1] - my*texelStep);
                             }
                         }
                         // The lid cover bands use margins 0.1 step wider than the white strips
                         // built above.
-                        quads.AddRange(Strips(copy, tx, ty, cap, cap_y,
-                            cstep * (TopMargin + 0.1f), cstep * (SideMargin + 0.1f)));
+                        quads.AddRange(Strips(copy, tx, ty, mx, my,
+                            texelStep * (TopMargin + 0.1f), texelStep * (SideMargin + 0.1f)));
                     }
                     // The counted groups replace the white quad's span as the travel range.
-                    if (eclip > sclip) { travelMin = sclip; travelMax = eclip; }
+                    if (clipEnd > clipStart) { travelMin = clipStart; travelMax = clipEnd; }
                     if (strips.Count > 0) whiteMesh = TrimmedWhite(sk, refPose, white, whiteAtt, whiteWv, strips);
                 }
                 // The range is widened on both sides: by the side margin in texel steps when cover
                 // quads exist, otherwise by TrimMargin of the span (a span of 50 gives 1 on each
                 // side).
-                float slope = quads.Count > 0 ? cstep * (SideMargin + 0.1f) : (travelMax - travelMin) * TrimMargin;
-                travelMin -= slope; travelMax += slope;
+                float widen = quads.Count > 0 ? texelStep * (SideMargin + 0.1f) : (travelMax - travelMin) * TrimMargin;
+                travelMin -= widen; travelMax += widen;
 
                 if (slide && copyOf != null && copyOf.Count > 0)
                 {
                     int lowest = -1, highest = -1;
-                    float proj_lo = float.MaxValue, proj_hi = float.MinValue;
+                    float projLow = float.MaxValue, projHigh = float.MinValue;
                     foreach (var kv in copyOf)
                     {
                         float proj = vs[kv.Key].Rx * tx + vs[kv.Key].Ry * ty;
-                        if (proj < proj_lo) { proj_lo = proj; lowest = kv.Key; }
-                        if (proj > proj_hi) { proj_hi = proj; highest = kv.Key; }
+                        if (proj < projLow) { projLow = proj; lowest = kv.Key; }
+                        if (proj > projHigh) { projHigh = proj; highest = kv.Key; }
                     }
                     // This extends the slid lid to the range ends. A pinned clone of the outermost
                     // copied fixed vertex is placed at the limit together with a grafted copy, and
                     // the two pairs form a quad.
-                    foreach (var mv in new[] { new KeyValuePair<int, float>(lowest, travelMin - proj_lo),
-                                               new KeyValuePair<int, float>(highest, travelMax - proj_hi) })
+                    foreach (var mv in new[] { new KeyValuePair<int, float>(lowest, travelMin - projLow),
+                                               new KeyValuePair<int, float>(highest, travelMax - projHigh) })
                     {
                         int s = mv.Key;
                         float d = mv.Value;
@@ -429,7 +429,8 @@ namespace LwfEyeDrops
             if (slide && copyOf != null && copyOf.Count > 0)
             {
                 var gpx = PagePixels((AtlasRegion)original.Sequence.GetRegion(0), out int cw, out int ch, log);
-                if (gpx != null) thick = ArcThickness(vs, n, copyOf, gpx, cw, ch, tx, ty, sub_x / tlen, sub_y / tlen);
+                if (gpx != null) thick = ArcThickness(vs, n, copyOf, gpx, cw, ch, tx, ty,
+                    retractX / retractLength, retractY / retractLength);
                 if (thick != null)
                 {
                     // The sources are copyOf keys, so each one has a thickness entry.
@@ -463,7 +464,7 @@ namespace LwfEyeDrops
                         Vertex v = atRest ? Shifted(sk, refPose, vs[p], 0f, 0f)
                             : !parent.TryGetValue(p, out int par) ? Shifted(sk, refPose, vs[p], sx, sy)
                             : thick != null ? Shifted(sk, refPose, vs[p],
-                                sub_x / tlen * thick[par], sub_y / tlen * thick[par])
+                                retractX / retractLength * thick[par], retractY / retractLength * thick[par])
                             : Blend(vs[par], vs[p], 1.15f);
                         float wx, wy;
                         // The new UV samples the head art: rest corners at their rest position,
