@@ -113,7 +113,7 @@ namespace LwfEyeDrops
                 }
             }
 
-            // Settle everything against the original sockets before any member is swapped.
+            // Every plan is built from the original attachments before any of them is swapped.
             foreach (Plan plan in plans)
             {
                 plan.Skin.SetAttachment(plan.Slot, plan.Key, plan.Mesh);
@@ -146,11 +146,11 @@ namespace LwfEyeDrops
 
             // The key ignores the skin, so skins sharing this slot, mesh name and these vertex and
             // index counts reuse one analysis.
-            string sig = sd.Hash + "/" + slot.Name + "/" + original.Name + "/" + original.WorldVerticesLength + "/" +
+            string key = sd.Hash + "/" + slot.Name + "/" + original.Name + "/" + original.WorldVerticesLength + "/" +
                          original.Triangles.Length;
             Info info;
-            if (!Cache.TryGetValue(sig, out info))
-                Cache[sig] = info = Analyze(sd, sk, slot.Index, original);
+            if (!Cache.TryGetValue(key, out info))
+                Cache[key] = info = Analyze(sd, sk, slot.Index, original);
             if (info == null) return null;
 
             // Analyze leaves the skeleton in its last sampled frame, and on a cache miss it runs
@@ -222,8 +222,8 @@ namespace LwfEyeDrops
                         for (int m = 0; m < 3; m++) if (info.Moving[tris[t + m]]) donor = tris[t + m];
                         if (donor >= 0) copyOf[pv] = AddCopy(sk, refPose, vs, pv, donor, parent);
                     }
-                // A stationary vertex that belongs to no captured triangle still needs a coordinate
-                // that follows its live socket.
+                // A fixed vertex in no triangle with a moving vertex still gets a copy, from the
+                // nearest moving vertex.
                 for (int pv = 0; pv < n; pv++)
                 {
                     if (!info.Fixed[pv] || copyOf.ContainsKey(pv)) continue;
@@ -682,8 +682,8 @@ namespace LwfEyeDrops
                     x < Math.Min(w, (int)Math.Ceiling(xmax)); x++)
                 {
                     if (px[y * w + x].a < minAlpha) continue;
-                    float ax2 = x + .5f - u0, bx = y + .5f - v0;
-                    float a = (ax2 * pvy - bx * pvx) / det, b = (pux * bx - puy * ax2) / det;
+                    float ox = x + .5f - u0, oy = y + .5f - v0;
+                    float a = (ox * pvy - oy * pvx) / det, b = (pux * oy - puy * ox) / det;
                     float wx = wv[0] + a * (wv[6] - wv[0]) + b * (wv[2] - wv[0]);
                     float wy = wv[1] + a * (wv[7] - wv[1]) + b * (wv[3] - wv[1]);
                     float lx, ly; refPose.WorldToLocal(wx, wy, out lx, out ly);
@@ -708,15 +708,15 @@ namespace LwfEyeDrops
         {
             // The key holds the white's slot, the axis and the reference pose, because the points
             // are grouped along the axis in that pose's space.
-            string con = sd.Hash + "/" + skin.Name + "/" + white.Name + "/" + whiteAtt.Name + "/" + ax + "/" + ay +
+            string key = sd.Hash + "/" + skin.Name + "/" + white.Name + "/" + whiteAtt.Name + "/" + ax + "/" + ay +
                 "/" + refPose.A + "/" + refPose.B + "/" + refPose.C + "/" + refPose.D + "/" + refPose.WorldX + "/" + refPose.WorldY;
             List<List<float>> cached;
-            if (WhiteCache.TryGetValue(con, out cached)) { texel = TexelCache[con]; return cached; }
+            if (WhiteCache.TryGetValue(key, out cached)) { texel = TexelCache[key]; return cached; }
             List<float> pts = OpaquePoints(whiteAtt, wv, refPose, meshRegion, 8, out texel, log);
             if (pts == null) return null;
-            Color32[] canvas = PagePixels(meshRegion, out int cw, out int chh, log);
+            Color32[] canvas = PagePixels(meshRegion, out int cw, out int ch, log);
             string group = white.Name.Substring(0, white.Name.LastIndexOf('/') + 1);
-            var residentStrips = new List<float[]>();
+            var eyeTris = new List<float[]>();
             for (int ri = white.Index + 1; ri < sd.Slots.Count; ri++)
             {
                 SlotData sl = sd.Slots.Items[ri];
@@ -737,18 +737,19 @@ namespace LwfEyeDrops
                     {
                         int p = tris[t + j];
                         refPose.WorldToLocal(lw[p * 2], lw[p * 2 + 1], out tri[j * 4], out tri[j * 4 + 1]);
-                        tri[j * 4 + 2] = uv[p * 2] * cw; tri[j * 4 + 3] = uv[p * 2 + 1] * chh;
+                        tri[j * 4 + 2] = uv[p * 2] * cw; tri[j * 4 + 3] = uv[p * 2 + 1] * ch;
                     }
-                    residentStrips.Add(tri);
+                    eyeTris.Add(tri);
                 }
             }
             var samples = new List<float[]>();
             for (int p = 0; p < pts.Count; p += 2)
             {
                 float x = pts[p], y = pts[p + 1];
-                // Barycentric inclusion and source alpha decide coverage; no centroid-distance cutoffs.
+                // A point is covered where an eye triangle holds it and that triangle's texel there
+                // has alpha 230 or more.
                 bool covered = false;
-                foreach (float[] tr in residentStrips)
+                foreach (float[] tr in eyeTris)
                 {
                     // Corner j holds x, y, u and v at 4j..4j+3, and ta, tb and tc are the weights
                     // of corners 0, 1 and 2.
@@ -758,10 +759,10 @@ namespace LwfEyeDrops
                     float tb = ((tr[9] - tr[1]) * (x - tr[8]) + (tr[0] - tr[8]) * (y - tr[9])) / den;
                     float tc = 1f - ta - tb;
                     if (ta < 0 || tb < 0 || tc < 0) continue;
-                    int fjx = (int)(tr[2] * ta + tr[6] * tb + tr[10] * tc);
-                    int fjy = (int)(tr[3] * ta + tr[7] * tb + tr[11] * tc);
-                    if (fjx < 0 || fjy < 0 || fjx >= cw || fjy >= chh) continue;
-                    if (canvas[fjy * cw + fjx].a < 230) continue;
+                    int texX = (int)(tr[2] * ta + tr[6] * tb + tr[10] * tc);
+                    int texY = (int)(tr[3] * ta + tr[7] * tb + tr[11] * tc);
+                    if (texX < 0 || texY < 0 || texX >= cw || texY >= ch) continue;
+                    if (canvas[texY * cw + texX].a < 230) continue;
                     covered = true;
                     break;
                 }
@@ -770,8 +771,8 @@ namespace LwfEyeDrops
             samples.Sort((p, q) => p[0].CompareTo(q[0]));
             var result = new List<List<float>>();
             var all = new List<float>(); var still = new List<float>();
-            // The rest window and attachment centroids do not preserve draw depth. Ordered samples whose gap
-            // exceeds the white outline's own thickness are separate authored residents, not inference.
+            // The sorted samples start a new group wherever the gap to the previous one exceeds three
+            // texels.
             float prev = samples[0][0];
             foreach (float[] s in samples)
             {
@@ -782,8 +783,8 @@ namespace LwfEyeDrops
                 prev = s[0];
             }
             result.Add(all); result.Add(still);
-            WhiteCache[con] = result;
-            TexelCache[con] = texel;
+            WhiteCache[key] = result;
+            TexelCache[key] = texel;
             return result;
         }
 
@@ -860,10 +861,10 @@ namespace LwfEyeDrops
             var envM = new float[StripCount + 1];
             for (int k = 0; k <= StripCount; k++)
             {
-                float g = lo + k * f; float bestTan = float.NaN;
+                float g = lo + k * f; float lowest = float.NaN;
                 for (int i = 0; i < n; i++)
-                    if (Math.Abs(dr[i] - g) <= f * 0.25f && !(bestTan <= dm[i])) bestTan = dm[i];
-                envM[k] = bestTan;
+                    if (Math.Abs(dr[i] - g) <= f * 0.25f && !(lowest <= dm[i])) lowest = dm[i];
+                envM[k] = lowest;
             }
             for (int b = 0; b < StripCount; b++)
             {
@@ -876,17 +877,17 @@ namespace LwfEyeDrops
                 float m0 = float.IsNaN(envM[b]) ? mmin : envM[b], m1 = float.IsNaN(envM[b + 1]) ? mmin : envM[b + 1];
                 // Piecewise-linear lid envelope:
                 // keeps the two sides straight while following the curved lid edge.
-                float env = (m1 - m0) / f;
+                float slope = (m1 - m0) / f;
                 float sh = 0f;
                 for (int i = 0; i < n; i++)
-                    if (dr[i] >= u0 && dr[i] <= u1) sh = Math.Min(sh, dm[i] - (m0 + env * (dr[i] - u0)));
+                    if (dr[i] >= u0 && dr[i] <= u1) sh = Math.Min(sh, dm[i] - (m0 + slope * (dr[i] - u0)));
                 m0 += sh;
-                // g normalises the edge normal (-env, 1): env 0.75 gives g 1.25.
-                float g = (float)Math.Sqrt(1 + env * env);
+                // g normalises the edge normal (-slope, 1): slope 0.75 gives g 1.25.
+                float g = (float)Math.Sqrt(1 + slope * slope);
 
                 float qu0 = b == 0 ? u0 - side : u0, qu1 = b == StripCount - 1 ? u1 + side : u1;
-                strips.Add(new[] { ax, ay, qu0, -ax, -ay, -qu1, (-env*ax+mx)/g, (-env*ay+my)/g,
-                    (m0-env*u0)/g - margin, qu0, qu1, m0+env*(qu0-u0)-margin*g, m0+env*(qu1-u0)-margin*g });
+                strips.Add(new[] { ax, ay, qu0, -ax, -ay, -qu1, (-slope*ax+mx)/g, (-slope*ay+my)/g,
+                    (m0-slope*u0)/g - margin, qu0, qu1, m0+slope*(qu0-u0)-margin*g, m0+slope*(qu1-u0)-margin*g });
             }
             return strips;
         }
@@ -915,13 +916,13 @@ namespace LwfEyeDrops
             if (Math.Abs(det) < 1e-9) return null;
             double[] ca = Solve3(sxx, sxy, sumX, sxy, syy, sumY, sumX, sumY, cnt, sux, suy, su, det);
             double[] cb = Solve3(sxx, sxy, sumX, sxy, syy, sumY, sumX, sumY, cnt, svx, svy, sv, det);
-            double normal = Math.Abs(ca[0] * cb[1] - ca[1] * cb[0]);
-            if (normal < 1e-12) return null;
+            double areaScale = Math.Abs(ca[0] * cb[1] - ca[1] * cb[0]);
+            if (areaScale < 1e-12) return null;
             // The determinant is in texels squared per local unit squared: a value of 4 gives 0.5
             // local units per texel.
-            float scale = (float)(1 / Math.Sqrt(normal));
+            float scale = (float)(1 / Math.Sqrt(areaScale));
             var th = new Dictionary<int, float>();
-            var tri = new float[3];
+            var depths = new float[3];
             foreach (var kv in copyOf)
             {
                 Vertex v = vs[kv.Key];
@@ -933,16 +934,16 @@ namespace LwfEyeDrops
                     {
                         float e = sx + mx * m, f = sy + my * m;
                         int a = (int)Math.Floor(ca[0] * e + ca[1] * f + ca[2]);
-                        int bb = (int)Math.Floor(cb[0] * e + cb[1] * f + cb[2]);
-                        bool ok = a >= 0 && bb >= 0 && a < w && bb < h && px[bb * w + a].a >= 128;
+                        int b = (int)Math.Floor(cb[0] * e + cb[1] * f + cb[2]);
+                        bool ok = a >= 0 && b >= 0 && a < w && b < h && px[b * w + a].a >= 128;
                         if (ok) { opaque = true; depth = m + scale * .25f; }
                         else if (opaque) break;
                     }
-                    tri[c] = depth;
+                    depths[c] = depth;
                 }
-                // Material traversed by three parallel normal rays, not one solitary angular sample.
-                Array.Sort(tri);
-                th[kv.Key] = tri[1];
+                // The median of the three rays' depths is kept.
+                Array.Sort(depths);
+                th[kv.Key] = depths[1];
             }
             return th;
         }
@@ -974,12 +975,12 @@ namespace LwfEyeDrops
         /// bounding box plus half a texel and is mapped back to local space by a least-squares fit.
         /// It returns the number of quads added.
         /// </summary>
-        private static int DarkLines(Skeleton sk, BonePose refPose, List<Vertex> vs, List<int> still3, Color32[] px, int w, int h, List<int> tris)
+        private static int DarkLines(Skeleton sk, BonePose refPose, List<Vertex> vs, List<int> stillTris, Color32[] px, int w, int h, List<int> tris)
         {
-            var inBlade = new HashSet<long>();
-            for (int i = 0; i < still3.Count; i += 3)
+            var darkTexels = new HashSet<long>();
+            for (int i = 0; i < stillTris.Count; i += 3)
             {
-                Vertex a = vs[still3[i]], b = vs[still3[i + 1]], c = vs[still3[i + 2]];
+                Vertex a = vs[stillTris[i]], b = vs[stillTris[i + 1]], c = vs[stillTris[i + 2]];
                 float au = a.U * w, av = (1 - a.FlippedV) * h, bu = b.U * w, bv = (1 - b.FlippedV) * h;
                 float cu = c.U * w, cv = (1 - c.FlippedV) * h;
                 float den = (bv - cv) * (au - cu) + (cu - bu) * (av - cv);
@@ -997,15 +998,15 @@ namespace LwfEyeDrops
                         // A texel counts only if its alpha is at least 128 and its brightest
                         // channel is at most 0.45 of that alpha.
                         if (p.a < 128 || Math.Max(p.r, Math.Max(p.g, p.b)) > p.a * 0.45f) continue;
-                        inBlade.Add(((long)y << 32) | (uint)x);
+                        darkTexels.Add(((long)y << 32) | (uint)x);
                     }
             }
-            if (inBlade.Count == 0) return 0;
+            if (darkTexels.Count == 0) return 0;
             // Least-squares affine map from texels back to local coordinates.
             double suu = 0, suv = 0, svv = 0, sumU = 0, sumV = 0, cnt = 0;
             double sxu = 0, sxv = 0, sumX = 0, syu = 0, syv = 0, sumY = 0;
             var seen = new HashSet<int>();
-            foreach (int i in still3) if (seen.Add(i))
+            foreach (int i in stillTris) if (seen.Add(i))
             {
                 double a = vs[i].U * w, b = (1 - vs[i].FlippedV) * h;
                 suu += a * a; suv += a * b; svv += b * b; sumU += a; sumV += b; cnt++;
@@ -1014,15 +1015,15 @@ namespace LwfEyeDrops
             }
             double det = suu * (svv * cnt - sumV * sumV) - suv * (suv * cnt - sumV * sumU) + sumU * (suv * sumV - svv * sumU);
             if (Math.Abs(det) < 1e-9) return 0;
-            double[] cu2 = Solve3(suu, suv, sumU, suv, svv, sumV, sumU, sumV, cnt, sxu, sxv, sumX, det);
-            double[] cv2 = Solve3(suu, suv, sumU, suv, svv, sumV, sumU, sumV, cnt, syu, syv, sumY, det);
-            Vertex source = vs[still3[0]];
+            double[] toX = Solve3(suu, suv, sumU, suv, svv, sumV, sumU, sumV, cnt, sxu, sxv, sumX, det);
+            double[] toY = Solve3(suu, suv, sumU, suv, svv, sumV, sumU, sumV, cnt, syu, syv, sumY, det);
+            Vertex source = vs[stillTris[0]];
             int edits = 0;
             var stack = new Stack<long>();
-            while (inBlade.Count > 0)
+            while (darkTexels.Count > 0)
             {
-                long seed = 0; foreach (long p in inBlade) { seed = p; break; }
-                inBlade.Remove(seed); stack.Push(seed);
+                long seed = 0; foreach (long p in darkTexels) { seed = p; break; }
+                darkTexels.Remove(seed); stack.Push(seed);
                 int x0 = int.MaxValue, y0 = int.MaxValue, x1 = int.MinValue, y1 = int.MinValue, count = 0;
                 while (stack.Count > 0)
                 {
@@ -1036,21 +1037,21 @@ namespace LwfEyeDrops
                             // Keys hold the row high and the column low; a probe at column -1
                             // never matches a stored key.
                             long q = ((long)(y + oy) << 32) | (uint)(x + ox);
-                            if (inBlade.Remove(q)) stack.Push(q);
+                            if (darkTexels.Remove(q)) stack.Push(q);
                         }
                 }
                 if (count < 3) continue;
                 // A group over x 10..12 gives u from 9.5 to 13.5.
-                float[] us = { x0 - .5f, x1 + 1.5f, x1 + 1.5f, x0 - .5f };
-                float[] vss = { y0 - .5f, y0 - .5f, y1 + 1.5f, y1 + 1.5f };
+                float[] quadU = { x0 - .5f, x1 + 1.5f, x1 + 1.5f, x0 - .5f };
+                float[] quadV = { y0 - .5f, y0 - .5f, y1 + 1.5f, y1 + 1.5f };
                 var nv = new int[4];
                 for (int k = 0; k < 4; k++)
                 {
-                    float rx = (float)(cu2[0] * us[k] + cu2[1] * vss[k] + cu2[2]);
-                    float ry = (float)(cv2[0] * us[k] + cv2[1] * vss[k] + cv2[2]);
+                    float rx = (float)(toX[0] * quadU[k] + toX[1] * quadV[k] + toX[2]);
+                    float ry = (float)(toY[0] * quadU[k] + toY[1] * quadV[k] + toY[2]);
                     // New vertices borrow the bones of the first still vertex.
                     Vertex added = Shifted(sk, refPose, source, rx - source.Rx, ry - source.Ry);
-                    added.U = us[k] / w; added.FlippedV = 1 - vss[k] / h;
+                    added.U = quadU[k] / w; added.FlippedV = 1 - quadV[k] / h;
                     nv[k] = Add(vs, added);
                 }
                 tris.Add(nv[0]); tris.Add(nv[1]); tris.Add(nv[2]);
