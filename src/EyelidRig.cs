@@ -740,7 +740,7 @@ namespace LwfEyeDrops {
         /// without offsets.
         /// </summary>
         internal static AtlasRegion PageRegion(AtlasRegion region) {
-            var c = (AtlasRegion)region.Clone();
+            var c = region.Clone();
             // V runs from 1 to 0, which is why MoveDroop stores 1 - V.
             c.u = 0; c.u2 = 1; c.v = 1; c.v2 = 0;
             c.width = c.originalWidth = region.page.width;

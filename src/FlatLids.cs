@@ -50,7 +50,7 @@ namespace LwfEyeDrops
         /// <summary>
         /// When set, this replaces texture reads, and the size is taken from the atlas page.
         /// </summary>
-        internal static System.Func<Spine.AtlasPage, Color32[]> DevPagePixels;
+        internal static Func<AtlasPage, Color32[]> DevPagePixels;
 
         private sealed class Plan
         {
@@ -310,7 +310,7 @@ namespace LwfEyeDrops
                         basis = Math.Min(basis, proj); apex = Math.Max(apex, proj);
                     }
                 float texelStep = 0f;
-                Spine.AtlasRegion lidRegion = original.Sequence.GetRegion(0) as Spine.AtlasRegion;
+                AtlasRegion lidRegion = original.Sequence.GetRegion(0) as AtlasRegion;
                 var whiteGroups = slide ? VisibleWhite(sd, skin, sk, refPose, white, whiteAtt, whiteWv, tx, ty,
                     lidRegion, out texelStep, log) : null;
                 if (whiteGroups != null && apex > basis)
